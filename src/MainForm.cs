@@ -280,9 +280,9 @@ namespace WorldOfPirates.Launcher
             // Progress<T> captures the synchronization context of the thread that creates it. It
             // is created here on the UI thread so StageText and the progress handlers can touch
             // controls. Creating it inside Task.Run would lose that.
-            Progress<string> stageSink = new Progress<string>(StageText);
-            Progress<long[]> downloadSink = new Progress<long[]>(OnDownloadProgress);
-            Progress<int[]> extractSink = new Progress<int[]>(OnExtractProgress);
+            IProgress<string> stageSink = new Progress<string>(StageText);
+            IProgress<long[]> downloadSink = new Progress<long[]>(OnDownloadProgress);
+            IProgress<int[]> extractSink = new Progress<int[]>(OnExtractProgress);
 
             // Fields are copied into locals so the delegate running on the thread pool works from
             // values fixed before it starts.
