@@ -43,8 +43,8 @@ namespace WorldOfPirates.Launcher.Tests
             Assert.Contains("LAUNCHED " + game + "\n", log);
             Assert.Contains("ARGS \"two words\" -windowed\n", log);
             string argsFile = Path.Combine(install, "game-args.txt");
-            for (int i = 0; i < 300 && !File.Exists(argsFile); i++) Thread.Sleep(100);
-            Thread.Sleep(200);
+            // The game stand-in runs on after the launcher exits: wait until it has written both lines.
+            for (int i = 0; i < 300 && !(File.Exists(argsFile) && File.ReadAllLines(argsFile).Length == 2); i++) Thread.Sleep(100);
             Assert.Equal(new string[] { "two words", "-windowed" }, File.ReadAllLines(argsFile));
 
             string empty = TestSupport.InstallWithLauncher(null);
