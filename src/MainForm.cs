@@ -351,6 +351,8 @@ namespace WorldOfPirates.Launcher
             _installedVersion = manifest.Version;
             _lblVersion.Text = "Installed " + manifest.Version + " - Latest " + manifest.Version;
             _progress.Value = 100;
+            // A retried update that succeeds clears the code of the attempt that failed before it.
+            ResultCode = (int)ExitCode.Ok;
             SetState(UiState.UpToDate, "Update installed. You are ready to sail.");
         }
 

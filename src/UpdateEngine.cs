@@ -603,10 +603,13 @@ namespace WorldOfPirates.Launcher
             // With an unknown size (0 or less) no check is made.
             if (zipBytes <= 0) return;
             // Example: a 1,000,000,000-byte zip needs 1,150,000,000 bytes free in the game folder
-            // and 1,000,000,000 in temp.
+            // and 1,000,000,000 in temp. The zip stays in temp while it is expanded, so when both
+            // are on one drive that drive needs the sum, 2,150,000,000.
             long need = (long)(zipBytes * 1.15);
+            bool oneDrive = string.Equals(Path.GetPathRoot(Path.GetFullPath(tempPath)),
+                Path.GetPathRoot(Path.GetFullPath(installDir)), StringComparison.OrdinalIgnoreCase);
             CheckDrive(tempPath, zipBytes, "temporary files");
-            CheckDrive(installDir, need, "the game folder");
+            CheckDrive(installDir, oneDrive ? zipBytes + need : need, oneDrive ? "temporary files and the game folder" : "the game folder");
         }
 
         private static void CheckDrive(string anyPathOnDrive, long needBytes, string label)

@@ -40,6 +40,12 @@ namespace WorldOfPirates.Launcher.Tests
                 Manifest badSize = TestSupport.ManifestFor("3.2.1", server.ZipUrl, zip);
                 badSize.SizeBytes++;
                 AssertApplyFails(ExitCode.DownloadFailed, install, badSize);
+
+                // The temp folder and the install are on one drive, which holds the zip and its
+                // expansion at once: each fits in the free space alone, both together do not.
+                Manifest large = TestSupport.ManifestFor("3.2.3", server.ZipUrl, zip);
+                large.SizeBytes = new DriveInfo(Path.GetPathRoot(install)).AvailableFreeSpace * 6 / 10;
+                AssertApplyFails(ExitCode.NotEnoughDiskSpace, install, large);
                 Assert.Equal("old", File.ReadAllText(Path.Combine(install, "keep.txt")));
 
                 string escaped = "wop-escaped-" + Path.GetFileName(install);

@@ -79,10 +79,17 @@ namespace WorldOfPirates.Launcher.Tests
             using (PackageServer server = new PackageServer())
             {
                 byte[] zip = TestSupport.Zip("Game/map.txt", "isles");
-                string url = server.Publish("3.1.0", zip);
+                // The first package is no zip, so the first install fails; Retry checks again.
+                string url = server.Publish("3.1.0", new byte[] { 1 });
                 string install = TestSupport.InstallWithLauncher("3.0.0");
                 WithWindow(install, url, delegate (MainForm form)
                 {
+                    Assert.Equal("Update", WaitForButton(form));
+                    form.Invoke((Action)delegate { ActionButton(form).PerformClick(); });
+                    Assert.Equal("Retry", WaitForButton(form));
+                    Assert.Equal(ExitCode.ExtractFailed, form.ResultCode);
+                    server.Publish("3.1.0", zip);
+                    form.Invoke((Action)delegate { ActionButton(form).PerformClick(); });
                     Assert.Equal("Update", WaitForButton(form));
                     Assert.Equal("Update 3.1.0 is available (" + UpdateEngine.FormatBytes(zip.Length) + ").  Fair winds.", Status(form));
 
@@ -91,6 +98,7 @@ namespace WorldOfPirates.Launcher.Tests
                     Assert.Equal("Update installed. You are ready to sail.", Status(form));
                     Assert.Equal("3.1.0", File.ReadAllText(Path.Combine(install, "version.txt")));
                     Assert.Equal("isles", File.ReadAllText(Path.Combine(install, "map.txt")));
+                    Assert.Equal(ExitCode.Ok, form.ResultCode);
                 });
             }
         }
