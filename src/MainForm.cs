@@ -43,7 +43,7 @@ namespace WorldOfPirates.Launcher
             _launcherFileName = launcherFileName;
             _manifestUrl = manifestUrl;
             _passThrough = passThrough;
-            ResultCode = (int)ExitCode.Ok;
+            ResultCode = ExitCode.Ok;
             BuildUi();
         }
 
@@ -152,7 +152,7 @@ namespace WorldOfPirates.Launcher
             string failure = null;
             // A non-engine exception has no code of its own, so it is reported as
             // ManifestUnavailable.
-            int failureCode = (int)ExitCode.ManifestUnavailable;
+            int failureCode = ExitCode.ManifestUnavailable;
             try
             {
                 fetched = await Task.Run(delegate { return UpdateEngine.FetchManifest(url); });
@@ -173,9 +173,9 @@ namespace WorldOfPirates.Launcher
                 _lblVersion.Text = "Installed " + InstalledText() + " - latest version unknown";
                 // Only a schema mismatch changes ResultCode. A plain offline failure leaves it
                 // unchanged, so the player can still play with the existing install.
-                if (failureCode == (int)ExitCode.UnsupportedSchema)
+                if (failureCode == ExitCode.UnsupportedSchema)
                 {
-                    ResultCode = (int)ExitCode.UnsupportedSchema;
+                    ResultCode = ExitCode.UnsupportedSchema;
                     SetState(UiState.Unsupported, failure);
                 }
                 else
@@ -232,7 +232,7 @@ namespace WorldOfPirates.Launcher
             try
             {
                 UpdateEngine.LaunchGame(_installDir, _passThrough);
-                ResultCode = (int)ExitCode.Ok;
+                ResultCode = ExitCode.Ok;
                 // Close runs only after a successful launch. On failure the window stays open so
                 // the player can read the error.
                 Close();
@@ -244,7 +244,7 @@ namespace WorldOfPirates.Launcher
             }
             catch (Exception ex)
             {
-                ResultCode = (int)ExitCode.Unexpected;
+                ResultCode = ExitCode.Unexpected;
                 MessageBox.Show(this, "Could not start the game: " + ex.Message, "World of Pirates Launcher",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -289,10 +289,9 @@ namespace WorldOfPirates.Launcher
             string installDir = _installDir;
             string launcherName = _launcherFileName;
             CancellationToken token = _cts.Token;
-            MainForm self = this;
 
             string failure = null;
-            int failureCode = (int)ExitCode.Unexpected;
+            int failureCode = ExitCode.Unexpected;
             try
             {
                 await Task.Run(delegate
@@ -303,16 +302,16 @@ namespace WorldOfPirates.Launcher
                             // The close warning applies only from the first stage whose text
                             // starts with "Installing" (ordinal match). Closing during the
                             // download just cancels without asking.
-                            if (s.StartsWith("Installing", StringComparison.Ordinal)) self._installing = true;
+                            if (s.StartsWith("Installing", StringComparison.Ordinal)) _installing = true;
                             stageSink.Report(s);
                         },
                         delegate (long done, long total)
                         {
-                            if (self.ShouldReport()) downloadSink.Report(new long[] { done, total });
+                            if (ShouldReport()) downloadSink.Report(new long[] { done, total });
                         },
                         delegate (int index, int total)
                         {
-                            if (self.ShouldReport()) extractSink.Report(new int[] { index, total });
+                            if (ShouldReport()) extractSink.Report(new int[] { index, total });
                         },
                         token);
                 });
@@ -330,7 +329,7 @@ namespace WorldOfPirates.Launcher
             catch (Exception ex)
             {
                 failure = ex.Message;
-                failureCode = (int)ExitCode.Unexpected;
+                failureCode = ExitCode.Unexpected;
             }
 
             // Cleared on both success and failure, so a later close does not warn and does not
@@ -352,7 +351,7 @@ namespace WorldOfPirates.Launcher
             _lblVersion.Text = "Installed " + manifest.Version + " - Latest " + manifest.Version;
             _progress.Value = 100;
             // A retried update that succeeds clears the code of the attempt that failed before it.
-            ResultCode = (int)ExitCode.Ok;
+            ResultCode = ExitCode.Ok;
             SetState(UiState.UpToDate, "Update installed. You are ready to sail.");
         }
 
