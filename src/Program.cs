@@ -111,8 +111,8 @@ namespace WorldOfPirates.Launcher
             {
                 // The full exception text, including its stack trace, is logged for failures that
                 // are not EngineException.
-                Line(log, "FAIL code=" + 1 + " " + ex);
-                code = 1;
+                Line(log, "FAIL code=" + ExitCode.Unexpected + " " + ex);
+                code = ExitCode.Unexpected;
             }
             Line(log, "EXITCODE " + code);
             // The log is written only once, at the end, so a hard crash leaves no log file; the
@@ -140,7 +140,7 @@ namespace WorldOfPirates.Launcher
             if (!UpdateEngine.NeedsUpdate(installed, m.Version))
             {
                 Line(log, "UPTODATE");
-                return 0;
+                return ExitCode.Ok;
             }
 
             Line(log, "NEEDSUPDATE");
@@ -155,7 +155,7 @@ namespace WorldOfPirates.Launcher
             // ApplyUpdate deletes the temp zip in a finally block, so PRESENT here would mean that
             // deletion did not succeed.
             Line(log, "TEMPZIP " + (File.Exists(UpdateEngine.TempZipPath(m.Version)) ? "PRESENT" : "DELETED"));
-            return 0;
+            return ExitCode.Ok;
         }
 
         private static int RunPlay(string installDir, List<string> passThrough, StringBuilder log)
@@ -164,11 +164,11 @@ namespace WorldOfPirates.Launcher
             Line(log, "GAMEEXE " + (gameExe == null ? "(not found)" : gameExe));
             // Returns the same code 7 that LaunchGame would throw, without trying to start
             // anything.
-            if (gameExe == null) return 7;
+            if (gameExe == null) return ExitCode.GameExeMissing;
             UpdateEngine.LaunchGame(installDir, passThrough);
             Line(log, "LAUNCHED " + gameExe);
             Line(log, "ARGS " + UpdateEngine.JoinArgs(passThrough));
-            return 0;
+            return ExitCode.Ok;
         }
 
         private static void Line(StringBuilder log, string text)

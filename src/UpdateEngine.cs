@@ -286,11 +286,11 @@ namespace WorldOfPirates.Launcher
             }
             catch (WebException ex)
             {
-                throw new EngineException(2, "Could not reach the update server: " + ex.Message, ex);
+                throw new EngineException(ExitCode.ManifestUnavailable, "Could not reach the update server: " + ex.Message, ex);
             }
             catch (Exception ex)
             {
-                throw new EngineException(2, "Could not read the update manifest: " + ex.Message, ex);
+                throw new EngineException(ExitCode.ManifestUnavailable, "Could not read the update manifest: " + ex.Message, ex);
             }
             // Parsing happens outside the try, so ParseManifest's EngineException codes (2 or 9)
             // are not rewrapped.
@@ -301,10 +301,10 @@ namespace WorldOfPirates.Launcher
         {
             // The manifest is read with regular expressions, not a JSON parser. The first
             // occurrence of each key wins, wherever it appears, including in nested objects.
-            if (string.IsNullOrEmpty(json)) throw new EngineException(2, "The update manifest was empty.");
+            if (string.IsNullOrEmpty(json)) throw new EngineException(ExitCode.ManifestUnavailable, "The update manifest was empty.");
             int schema = ReadSchemaVersion(json);
             if (schema != SupportedSchemaVersion)
-                throw new EngineException(9, "This launcher is too old for the update format - download the new launcher from downloads.example");
+                throw new EngineException(ExitCode.UnsupportedSchema, "This launcher is too old for the update format - download the new launcher from downloads.example");
             Manifest m = new Manifest();
             m.SchemaVersion = schema;
             m.Version = RequireString(json, "version");
@@ -315,10 +315,10 @@ namespace WorldOfPirates.Launcher
             m.SizeBytes = ReadNumber(json, "sizeBytes", 0);
             m.Notes = ReadString(json, "notes");
             if (!Regex.IsMatch(m.Sha256, "^[0-9a-f]{64}$"))
-                throw new EngineException(2, "The manifest sha256 is not 64 hex characters.");
+                throw new EngineException(ExitCode.ManifestUnavailable, "The manifest sha256 is not 64 hex characters.");
             if (!m.ZipUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                 !m.ZipUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                throw new EngineException(2, "The manifest zipUrl is not an http(s) URL.");
+                throw new EngineException(ExitCode.ManifestUnavailable, "The manifest zipUrl is not an http(s) URL.");
             return m;
         }
 
@@ -342,7 +342,7 @@ namespace WorldOfPirates.Launcher
         private static string RequireString(string json, string key)
         {
             string v = ReadString(json, key);
-            if (v == null) throw new EngineException(2, "The update manifest is missing the \"" + key + "\" field.");
+            if (v == null) throw new EngineException(ExitCode.ManifestUnavailable, "The update manifest is missing the \"" + key + "\" field.");
             return v;
         }
 
@@ -457,12 +457,12 @@ namespace WorldOfPirates.Launcher
             }
             catch (Exception ex)
             {
-                throw new EngineException(5, "The download failed: " + ex.Message, ex);
+                throw new EngineException(ExitCode.DownloadFailed, "The download failed: " + ex.Message, ex);
             }
             // Checked only when the manifest gives a size; a short download with size 0 is caught
             // only by the checksum comparison.
             if (expectedSize > 0 && outcome.Bytes != expectedSize)
-                throw new EngineException(5, string.Format(CultureInfo.InvariantCulture, "The download was incomplete ({0} of {1} bytes).", outcome.Bytes, expectedSize));
+                throw new EngineException(ExitCode.DownloadFailed, string.Format(CultureInfo.InvariantCulture, "The download was incomplete ({0} of {1} bytes).", outcome.Bytes, expectedSize));
             return outcome;
         }
 
@@ -553,7 +553,7 @@ namespace WorldOfPirates.Launcher
                         // installDir.
                         string destPath = Path.GetFullPath(Path.Combine(root, pieces));
                         if (!destPath.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase))
-                            throw new EngineException(6, "The update package contains an unsafe path: " + e.FullName);
+                            throw new EngineException(ExitCode.ExtractFailed, "The update package contains an unsafe path: " + e.FullName);
                         if (isDir)
                         {
                             Directory.CreateDirectory(destPath);
@@ -588,7 +588,7 @@ namespace WorldOfPirates.Launcher
             }
             catch (Exception ex)
             {
-                throw new EngineException(6, "The update could not be installed: " + ex.Message, ex);
+                throw new EngineException(ExitCode.ExtractFailed, "The update could not be installed: " + ex.Message, ex);
             }
             return written;
         }
@@ -622,7 +622,7 @@ namespace WorldOfPirates.Launcher
                 // A drive that is not ready is skipped, not treated as full.
                 if (!di.IsReady) return;
                 if (di.AvailableFreeSpace < needBytes)
-                    throw new EngineException(8, string.Format(CultureInfo.InvariantCulture,
+                    throw new EngineException(ExitCode.NotEnoughDiskSpace, string.Format(CultureInfo.InvariantCulture,
                         "Not enough free space on {0} for {1}: {2} needed, {3} free.",
                         root, label, FormatBytes(needBytes), FormatBytes(di.AvailableFreeSpace)));
             }
@@ -663,7 +663,7 @@ namespace WorldOfPirates.Launcher
         {
             string game = ResolveGameExe(installDir);
             if (game == null)
-                throw new EngineException(7, "Could not find " + GameExeCandidates[0] + " in " + installDir + ".");
+                throw new EngineException(ExitCode.GameExeMissing, "Could not find " + GameExeCandidates[0] + " in " + installDir + ".");
             ProcessStartInfo psi = new ProcessStartInfo(game);
             psi.WorkingDirectory = installDir;
             psi.UseShellExecute = true;
@@ -701,7 +701,7 @@ namespace WorldOfPirates.Launcher
             // Checked before any download and checked again after verification, because the game
             // can be started while the download runs.
             if (IsGameRunning(installDir, out running))
-                throw new EngineException(4, "World of Pirates is running. Close the game, then try again.");
+                throw new EngineException(ExitCode.GameRunning, "World of Pirates is running. Close the game, then try again.");
             string tempZip = TempZipPath(manifest.Version);
             // Runs before the stale file is deleted, so an old partial zip still on the temp drive
             // counts against the free space.
@@ -724,12 +724,12 @@ namespace WorldOfPirates.Launcher
             if (!string.Equals(dl.Sha256Hex, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 TryDelete(tempZip);
-                throw new EngineException(3, "The download did not match the expected checksum and was discarded. Your game was not modified. Please try again.");
+                throw new EngineException(ExitCode.HashMismatch, "The download did not match the expected checksum and was discarded. Your game was not modified. Please try again.");
             }
             if (IsGameRunning(installDir, out running))
             {
                 TryDelete(tempZip);
-                throw new EngineException(4, "World of Pirates started during the download. Close the game, then try again.");
+                throw new EngineException(ExitCode.GameRunning, "World of Pirates started during the download. Close the game, then try again.");
             }
             if (onStage != null) onStage("Installing update...");
             try
