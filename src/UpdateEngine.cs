@@ -541,9 +541,9 @@ namespace WorldOfPirates.Launcher
                         // Zip directory entries end in "/" and have an empty Name; either one
                         // marks a directory.
                         bool isDir = rel.EndsWith("/", StringComparison.Ordinal) || e.Name.Length == 0;
-                        string pieces = rel.Replace('/', Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
-                        if (pieces.Length == 0) continue;
-                        string fileName = Path.GetFileName(pieces);
+                        string relPath = rel.Replace('/', Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
+                        if (relPath.Length == 0) continue;
+                        string fileName = Path.GetFileName(relPath);
                         // Matched by file name in any folder, so a launcher copy in a subfolder is
                         // also skipped. This also avoids writing over the running executable.
                         if (string.Equals(fileName, LauncherExeName, StringComparison.OrdinalIgnoreCase)) continue;
@@ -551,7 +551,7 @@ namespace WorldOfPirates.Launcher
                         // GetFullPath resolves ".." segments, and Combine with an absolute entry
                         // path ignores root, so the StartsWith test below catches both ways out of
                         // installDir.
-                        string destPath = Path.GetFullPath(Path.Combine(root, pieces));
+                        string destPath = Path.GetFullPath(Path.Combine(root, relPath));
                         if (!destPath.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase))
                             throw new EngineException(ExitCode.ExtractFailed, "The update package contains an unsafe path: " + e.FullName);
                         if (isDir)
